@@ -31,6 +31,8 @@ public partial class MainWindow : Window
       return;
     switch (nullable.GetValueOrDefault())
     {
+      case FirmwareUpdateStep.PrepareUpdate:
+      case FirmwareUpdateStep.ProcessingUpdate:
       case FirmwareUpdateStep.Uploading:
       case FirmwareUpdateStep.Validating:
       case FirmwareUpdateStep.Competing:
