@@ -609,13 +609,15 @@ namespace Wonderboom_FW_update
                     break;
                 case FirmwareUpdateStep.PrepareUpdate:
                 case FirmwareUpdateStep.ProcessingUpdate:
-                    // From now on the callback returns -1. If the native thread is still running
-                    // 10 s later, it is terminated.
+                    // From now on the callback returns -1. If this update's native thread is still
+                    // running 10 s later, it is terminated; a newer update's thread is left alone.
                     FirmwareUpdateStep = FirmwareUpdateStep.UpdateCancelled;
+                    var cancelledUpdateAction = cancellationUpdateAction;
 
                     await Task.Delay(10000).ContinueWith(t =>
                         {
-                            cancellationUpdateAction?.Invoke();
+                            if (cancellationUpdateAction == cancelledUpdateAction)
+                                cancelledUpdateAction?.Invoke();
                         });
                     break;
                 case FirmwareUpdateStep.Disconnected:
@@ -764,7 +766,8 @@ namespace Wonderboom_FW_update
 
         /// <summary>
         /// Runs on the thread pool. When no device is configured it returns early, which also skips
-        /// Bluetooth polling and the exit hook; an exception skips only the scan.
+        /// Bluetooth polling and the exit hook; an exception skips the scan and shows the no-assets
+        /// screen.
         /// </summary>
         private void OnLoaded()
         {
@@ -789,6 +792,9 @@ namespace Wonderboom_FW_update
             }
             catch (Exception)
             {
+                // A config or texts that can't be read count as missing assets.
+                IsLoaded = false;
+                OnPropertyChanged(nameof(IsLoaded));
             }
 
             new Thread(CheckBluetoothEnabled).Start();
