@@ -13,7 +13,7 @@ public partial class MainWindow : Window
     this.InitializeComponent();
     // Window_Closing reads the update step from this object; any other DataContext type skips the
     // close confirmation.
-    this.DataContext = (object) new ApplicationViewModel();
+    this.DataContext = new ApplicationViewModel();
   }
 
   private void Window_MouseDown(object sender, MouseButtonEventArgs e)
@@ -26,10 +26,7 @@ public partial class MainWindow : Window
 
   private void Window_Closing(object sender, CancelEventArgs e)
   {
-    FirmwareUpdateStep? nullable = (this.DataContext as ApplicationViewModel)?.FirmwareUpdateStep;
-    if (!nullable.HasValue)
-      return;
-    switch (nullable.GetValueOrDefault())
+    switch ((this.DataContext as ApplicationViewModel)?.FirmwareUpdateStep)
     {
       case FirmwareUpdateStep.PrepareUpdate:
       case FirmwareUpdateStep.ProcessingUpdate:
