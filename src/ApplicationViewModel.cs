@@ -113,7 +113,7 @@ namespace Wonderboom_FW_update
         {
             // The command argument is ignored; each call flips the current state.
             filterDevices = !filterDevices;
-            OnPropertyChanged("UseFilter");
+            OnPropertyChanged(nameof(UseFilter));
             OnPropertyChanged(nameof(DeviceItems));
         }
 
@@ -506,8 +506,7 @@ namespace Wonderboom_FW_update
                     var di = CurrentDeviceItem;
                     // The battery is read again because it may have drained since the device was
                     // first inspected.
-                    var battery = await Task.Run(() => BtLib.GetBattery(CurrentDeviceItem.DeviceInfo.HwVersion, CurrentDeviceItem.BtDevice.Address));
-                    di.BatteryInfo = battery;
+                    di.BatteryInfo = await Task.Run(() => BtLib.GetBattery(CurrentDeviceItem.DeviceInfo.HwVersion, CurrentDeviceItem.BtDevice.Address));
 
                     if (CurrentDeviceItem.BatteryLevel < 20)
                     {
@@ -591,8 +590,7 @@ namespace Wonderboom_FW_update
                             if (UpdateProgress >= 100)
                             {
                                 FirmwareUpdateStep = FirmwareUpdateStep.Reboot;
-                                var ft = new Thread(FirmwareUpdateRebootProc);
-                                ft.Start();
+                                new Thread(FirmwareUpdateRebootProc).Start();
                             }
                             else if (FirmwareUpdateStep == FirmwareUpdateStep.UpdateCancelled)
                             {
@@ -632,8 +630,7 @@ namespace Wonderboom_FW_update
                 case FirmwareUpdateStep.UpdateFailed:
                 case FirmwareUpdateStep.UnknownVersion:
                     // Retry states inspect the device again after a rescan.
-                    var ft = new Thread(DeviceItemCommandHandlerProc);
-                    ft.Start(new DeviceItemCommandHandlerProcParams() { DeviceItem = CurrentDeviceItem, ReloadDevice = true });
+                    new Thread(DeviceItemCommandHandlerProc).Start(new DeviceItemCommandHandlerProcParams() { DeviceItem = CurrentDeviceItem, ReloadDevice = true });
                     break;
             }
         }
