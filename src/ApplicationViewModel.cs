@@ -53,7 +53,7 @@ namespace Wonderboom_FW_update
         /// Guards DeviceItemCommandHandlerProc. A second request that arrives while one is running
         /// is dropped, not queued.
         /// </summary>
-        private readonly object deviceItemCommandHandler = new object();
+        private readonly object deviceItemCommandHandlerSync = new object();
 
         public MainWindowViewType MainWindowView
         {
@@ -330,7 +330,7 @@ namespace Wonderboom_FW_update
         [HandleProcessCorruptedStateExceptions, SecurityCritical]
         private void DeviceItemCommandHandlerProc(Object arg)
         {
-            if (!Monitor.TryEnter(deviceItemCommandHandler))
+            if (!Monitor.TryEnter(deviceItemCommandHandlerSync))
             {
                 return;
             }
@@ -469,7 +469,7 @@ namespace Wonderboom_FW_update
             }
             finally
             {
-                Monitor.Exit(deviceItemCommandHandler);
+                Monitor.Exit(deviceItemCommandHandlerSync);
             }
 
             // Reached only when an exception was caught; the successful path returns above.
